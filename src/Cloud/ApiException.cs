@@ -1,0 +1,11 @@
+namespace PhrasePop.Core.Cloud;
+
+public sealed partial class ApiException : Exception
+{
+    /// <summary>
+    /// Error drives retry and sign-out decisions here; Unauthorized triggers one forced refresh or
+    /// ends the session.
+    /// </summary>
+    public ApiError Error { get; }
+    public string? ServerMessage { get; }
+}
