@@ -60,3 +60,8 @@ public static class ExcelImport
 
     private static string Cell(string[] row, int index) => index >= 0 && index < row.Length ? row[index] : "";
 }
+
+/// <summary>The first visible sheet: header names (empty ones as "Spalte N") and the non-empty data rows.</summary>
+public sealed record ExcelSheet(IReadOnlyList<string> Columns, IReadOnlyList<string[]> Rows);
+
+public sealed record ExcelImportResult(int Added, int Skipped);

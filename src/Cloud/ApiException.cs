@@ -8,4 +8,12 @@ public sealed partial class ApiException : Exception
     /// </summary>
     public ApiError Error { get; }
     public string? ServerMessage { get; }
+
+    /// <summary>The message is the server's, else the error's name.</summary>
+    public ApiException(ApiError error, string? serverMessage, Exception? innerException)
+        : base(serverMessage ?? error.ToString(), innerException)
+    {
+        Error = error;
+        ServerMessage = serverMessage;
+    }
 }

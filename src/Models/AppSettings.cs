@@ -123,3 +123,30 @@ public sealed class UsageStats
     [JsonPropertyName("since_unix")]
     public long SinceUnix { get; set; }
 }
+
+/// <summary>Nothing here reads its fields; they round-trip unchanged.</summary>
+public sealed class SnippetUsage
+{
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement> Extra { get; set; } = new();
+}
+
+/// <summary>Nothing here reads its fields; they round-trip unchanged.</summary>
+public sealed class InsertHistoryEntry
+{
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement> Extra { get; set; } = new();
+}
+
+public sealed class Hotkey
+{
+    /// <summary>Modifier names joined by '+', e.g. "Ctrl+Shift".</summary>
+    [JsonPropertyName("modifiers")]
+    public string Modifiers { get; set; } = "";
+
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = "";
+
+    /// <summary>A new instance of the default popup hotkey, Ctrl+Shift+Space.</summary>
+    public static Hotkey DefaultPopup() => new() { Modifiers = "Ctrl+Shift", Key = "Space" };
+}
