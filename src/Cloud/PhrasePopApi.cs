@@ -121,8 +121,8 @@ public sealed class PhrasePopApi
                 }
                 else
                 {
-                    // If-Match makes the server reject the write with 412 when another device
-                    // uploaded since this ETag was read; that maps to ApiError.PreconditionFailed.
+                    // If-Match makes the server reject the write with 409 when another device
+                    // uploaded since this ETag was read; that maps to ApiError.Conflict.
                     request.Headers.TryAddWithoutValidation("If-Match", ifMatch);
                 }
                 var version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3);
