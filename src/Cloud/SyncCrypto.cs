@@ -57,8 +57,9 @@ public static class SyncCrypto
             throw new SyncFormatException("Ungueltige Schluesselparameter.");
         }
 
-        // Invalid Base64 throws FormatException here, not SyncFormatException.
-        var salt = Convert.FromBase64String(kdf.Salt);
+        byte[] salt;
+        try { salt = Convert.FromBase64String(kdf.Salt); }
+        catch (FormatException) { throw new SyncFormatException("Ungueltiges Salt."); }
         if (salt.Length < 16)
         {
             throw new SyncFormatException("Ungueltiges Salt.");

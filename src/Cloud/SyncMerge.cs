@@ -17,7 +17,7 @@ public static class SyncMerge
     /// Baut aus dem gemeinsamen Grund und den beiden voneinander abweichenden Staenden einen
     /// einzigen, in dem nichts zugrundegeht.
     /// </summary>
-    public static SyncPayload Merge(SyncPayload basis, SyncPayload local, SyncPayload remote)
+    public static SyncPayload Merge(SyncPayload? basis, SyncPayload local, SyncPayload remote)
     {
         bool ohneBasis = basis == null;
         if (basis == null) basis = new SyncPayload();
@@ -69,8 +69,8 @@ public static class SyncMerge
 
         // The order keeps only ids that have an entry, and the first occurrence of each. Items
         // with an empty or null id are dropped from the result.
-        var localOrder = local.Select(idOf).Where(localById.ContainsKey).Distinct().ToList();
-        var remoteOrder = remote.Select(idOf).Where(remoteById.ContainsKey).Distinct().ToList();
+        var localOrder = local.Select(idOf).OfType<string>().Where(localById.ContainsKey).Distinct().ToList();
+        var remoteOrder = remote.Select(idOf).OfType<string>().Where(remoteById.ContainsKey).Distinct().ToList();
 
         var result = new Dictionary<string, T>();
         var copyIds = new Dictionary<string, string>(); // Quellkennung -> neue Kennung (Kopie im Konflikt)
