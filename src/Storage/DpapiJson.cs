@@ -15,10 +15,11 @@ public static class DpapiJson
     }
 
     /// <summary>With atomic, a temp file beside the target is written and moved over it, so a crash
-    /// never leaves half a file.</summary>
+    /// never leaves half a file. The folder is created when missing.</summary>
     public static void Save<T>(string path, T value, bool atomic)
     {
         var data = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(value), null, DataProtectionScope.CurrentUser);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         if (!atomic)
         {
             File.WriteAllBytes(path, data);
