@@ -48,8 +48,8 @@ public sealed class PhrasePopApi
     }
 
     /// <summary>POST /v1/auth/register</summary>
-    public Task RegisterAsync(string email, string password, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Post, "v1/auth/register", new { email, password }, null, ct);
+    public async Task RegisterAsync(string email, string password, CancellationToken ct = default)
+        => (await SendAsync(HttpMethod.Post, "v1/auth/register", new { email, password }, null, ct).ConfigureAwait(false)).Dispose();
 
     /// <summary>POST /v1/auth/login. A rejection surfaces as ApiException classified by the
     /// response status.</summary>
@@ -61,8 +61,8 @@ public sealed class PhrasePopApi
         => await ReadAsync<TokenPair>(await SendAsync(HttpMethod.Post, "v1/auth/refresh", new { refreshToken }, null, ct), ct);
 
     /// <summary>POST /v1/auth/logout</summary>
-    public Task LogoutAsync(string refreshToken, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Post, "v1/auth/logout", new { refreshToken }, null, ct);
+    public async Task LogoutAsync(string refreshToken, CancellationToken ct = default)
+        => (await SendAsync(HttpMethod.Post, "v1/auth/logout", new { refreshToken }, null, ct).ConfigureAwait(false)).Dispose();
 
     /// <summary>GET /v1/me</summary>
     public async Task<AccountInfo> GetMeAsync(string accessToken, CancellationToken ct = default)
