@@ -52,12 +52,12 @@ public static class SyncMerge
         List<T> basis, List<T> local, List<T> remote,
         System.Func<T, string?> idOf, System.Action<T, string> setId, bool ohneBasis) where T : class
     {
-        Dictionary<string, T> ById(List<T> list, System.Func<T, string?> or)
+        Dictionary<string, T> ById(List<T> list, System.Func<T, string?> idOf)
         {
             var dict = new Dictionary<string, T>();
             foreach (var item in list)
             {
-                string id = or(item) ?? "";
+                string id = idOf(item) ?? "";
                 if (id.Length > 0) dict.TryAdd(id, item);
             }
             return dict;
@@ -196,16 +196,16 @@ public static class SyncMerge
     {
         var ergebnis = primaer.Where(behalten).ToList();
         var drin = new HashSet<string>(ergebnis);
-        var ende = sekundaer.Where(behalten).ToList();
-        int ende_n_base = ende.Count;
-        while (ende_n_base > 0 && !drin.Contains(ende[ende_n_base - 1])) ende_n_base--;
+        var sekundaerBehalten = sekundaer.Where(behalten).ToList();
+        int anhangAb = sekundaerBehalten.Count;
+        while (anhangAb > 0 && !drin.Contains(sekundaerBehalten[anhangAb - 1])) anhangAb--;
         string? vorher = null;
-        for (int i = 0; i < ende.Count; i++)
+        for (int i = 0; i < sekundaerBehalten.Count; i++)
         {
-            string id = ende[i];
+            string id = sekundaerBehalten[i];
             if (!ergebnis.Contains(id))
             {
-                if (i >= ende_n_base) ergebnis.Add(id);
+                if (i >= anhangAb) ergebnis.Add(id);
                 else ergebnis.Insert(vorher == null ? 0 : ergebnis.IndexOf(vorher) + 1, id);
             }
             vorher = id;
