@@ -165,8 +165,7 @@ public static class SyncCrypto
         ReadOnlySpan<byte> aad = blob.AsSpan(0, headerEnd);
         ReadOnlySpan<byte> nonce = blob.AsSpan(headerEnd, 12);
         ReadOnlySpan<byte> tag = blob.AsSpan(headerEnd + 12, 16);
-        // 28 = 12-byte nonce + 16-byte tag.
-        var ciphertext = blob.AsSpan(headerEnd + 28);
+        var ciphertext = blob.AsSpan(headerEnd + nonce.Length + tag.Length);
         var compressed = new byte[ciphertext.Length];
         try
         {
