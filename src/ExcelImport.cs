@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using PhrasePop.Core;
 using PhrasePop.Core.Models;
 
 namespace PhrasePop.Core;

@@ -164,7 +164,7 @@ public sealed class AccountService
         Changed?.Invoke();
         // The server logout runs after local state is gone, so a slow or failing server never
         // keeps the user signed in locally.
-        if (!string.IsNullOrEmpty(refresh)) await LogoutQuietlyAsync(refresh!).ConfigureAwait(false);
+        if (!string.IsNullOrEmpty(refresh)) await LogoutQuietlyAsync(refresh).ConfigureAwait(false);
     }
 
     private async Task LogoutQuietlyAsync(string refreshToken)

@@ -1,8 +1,5 @@
 namespace PhrasePop.Core.Cloud
 {
-    using System.Net.Http.Headers;
-    using System.Text.Json;
-
     /// <summary>Typed result so callers can branch without scraping status codes.</summary>
     public enum ApiError
     {

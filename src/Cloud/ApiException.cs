@@ -1,6 +1,6 @@
 namespace PhrasePop.Core.Cloud;
 
-public sealed partial class ApiException : Exception
+public sealed class ApiException : Exception
 {
     /// <summary>
     /// Error drives retry and sign-out decisions here; Unauthorized triggers one forced refresh or

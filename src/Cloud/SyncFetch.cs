@@ -1,7 +1,5 @@
 namespace PhrasePop.Core.Cloud
 {
-    using System.Text.Json.Nodes;
-
     /// <summary>Outcome of fetching the cloud copy.</summary>
     public enum SyncFetch
     {

@@ -1,7 +1,5 @@
 namespace PhrasePop.Core.Cloud
 {
-    using System.Text.Json;
-
     /// <summary>State for the sync indicator.</summary>
     public enum SyncState
     {
